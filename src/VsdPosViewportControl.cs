@@ -80,11 +80,11 @@ namespace VsdPosViewport
       translation[0] = 0.0f;
       translation[1] = 0.0f;
       translation[2] = 0.0f;
-      // Scaling starts at zero on every axis, not at one, so the caller sets it before drawing.
+      // Scaling starts at one on every axis, so the stage keeps its size until the caller sets it.
       scaling = (float*)Marshal.AllocHGlobal(3 * sizeof(float)).ToPointer();
-      scaling[0] = 0.0f;
-      scaling[1] = 0.0f;
-      scaling[2] = 0.0f;
+      scaling[0] = 1.0f;
+      scaling[1] = 1.0f;
+      scaling[2] = 1.0f;
       // Only two floats here: index 0 is pan and index 1 is tilt, matching SetStageOrientation.
       orientation = (float*)Marshal.AllocHGlobal(2 * sizeof(float)).ToPointer();
       orientation[0] = 0.0f;
@@ -102,6 +102,35 @@ namespace VsdPosViewport
 			this.Name = "VsdPosViewportControl";
 			this.Size = new System.Drawing.Size(400, 400);
 		}
+
+    /// <summary>
+    /// Creates the window, the color and depth bitmaps at the control's size and the surface.
+    /// </summary>
+    protected override unsafe void OnHandleCreated(EventArgs e) {
+      base.OnHandleCreated(e);
+      window = ManagedWrapper.createWindow(Handle);
+      colorBitmap = ManagedWrapper.createBitmap(Width, Height);
+      depthBitmap = ManagedWrapper.createBitmap(Width, Height);
+      surface = ManagedWrapper.createGDISurface(window, colorBitmap);
+      initialized = true;
+    }
+
+    /// <summary>
+    /// One frame: the renderer takes the bitmaps, settings, camera and stage, the environment is
+    /// drawn, the host draws in the Paint event and the buffer is shown.
+    /// </summary>
+    protected override unsafe void OnPaint(PaintEventArgs e) {
+      if (initialized && render != null) {
+        ManagedWrapper.softwareRenderBeginFrame(render, colorBitmap, depthBitmap, backgroundColor, filtering, wireframe, wireframeColor, (int)shadingMode);
+        ManagedWrapper.softwareRenderSetCamera(render, (int)viewport.GetType(), viewport.GetXPosition(), viewport.GetYPosition(), viewport.GetZPosition(), viewport.GetXRotation(), viewport.GetYRotation(), viewport.GetZRotation());
+        ManagedWrapper.softwareRenderSetStage(render, translation, scaling, orientation);
+        if (envManager != null) {
+          ManagedWrapper.environmentManagerRender(envManager, render, showSky, showTerrain);
+        }
+      }
+      base.OnPaint(e);
+      ShowBuffer();
+    }
 
     /// <summary>
     /// Returns the raw pointer, which stays null until a bitmap is assigned.
@@ -199,6 +228,34 @@ namespace VsdPosViewport
     }
 
     /// <summary>
+    /// Draws five lines, vectorLength x scale long, from the location of three floats: +x in
+    /// color1, +z in color2, -x in color3, -z in color4 and the tag, up, in colorPositionTag.
+    /// </summary>
+    public unsafe void DrawPosition3D(void* position, int color1, int color2, int color3, int color4, int colorPositionTag, float vectorLength, float scale) {
+      DrawPosition((float*)position, color1, color2, color3, color4, colorPositionTag, vectorLength * scale, true);
+    }
+
+    /// <summary>
+    /// The same as DrawPosition3D, through the 2D line routine.
+    /// </summary>
+    public unsafe void DrawPosition2D(void* position, int color1, int color2, int color3, int color4, int colorPositionTag, float vectorLength, float scale) {
+      DrawPosition((float*)position, color1, color2, color3, color4, colorPositionTag, vectorLength * scale, false);
+    }
+
+    unsafe void DrawPosition(float* location, int color1, int color2, int color3, int color4, int colorPositionTag, float length, bool threeD) {
+      // The x, y and z of each arm, in the order of the colors.
+      float[] arms = { length, 0.0f, 0.0f,  0.0f, 0.0f, length,  -length, 0.0f, 0.0f,  0.0f, 0.0f, -length,  0.0f, length, 0.0f };
+      int[] colors = { color1, color2, color3, color4, colorPositionTag };
+      float* end = stackalloc float[3];
+      for (int arm = 0; arm < 5; arm++) {
+        for (int i = 0; i < 3; i++) {
+          end[i] = location[i] + arms[arm * 3 + i];
+        }
+        DrawLine(location, end, (uint)colors[arm], threeD);
+      }
+    }
+
+    /// <summary>
     /// Expects eight corners of three floats each, 12 bytes per corner and 96 bytes in all. Corner
     /// n is at byte offset n * 12, so offset 84 is corner 7. Each call passes one corner followed
     /// by its three neighbours along the box edges. For example, corner 0 is joined to corners 1, 3
@@ -228,6 +285,42 @@ namespace VsdPosViewport
       DrawBoundingBoxEdge3D((float*)((byte*)vertices + 60), (float*)((byte*)vertices + 48), (float*)((byte*)vertices + 72), (float*)((byte*)vertices + 12), 0.1f, color);
       DrawBoundingBoxEdge3D((float*)((byte*)vertices + 72), (float*)((byte*)vertices + 60), (float*)((byte*)vertices + 84), (float*)((byte*)vertices + 24), 0.1f, color);
       DrawBoundingBoxEdge3D((float*)((byte*)vertices + 84), (float*)((byte*)vertices + 48), (float*)((byte*)vertices + 72), (float*)((byte*)vertices + 36), 0.1f, color);
+    }
+
+    /// <summary>
+    /// Draws fraction of each edge from the corner toward a, b and c, through the 2D line routine.
+    /// </summary>
+    public unsafe void DrawBoundingBoxEdge2D(float* corner, float* a, float* b, float* c, float fraction, uint color) {
+      DrawBoundingBoxEdge(corner, a, b, c, fraction, color, false);
+    }
+
+    /// <summary>
+    /// The same as DrawBoundingBoxEdge2D, through the 3D line routine.
+    /// </summary>
+    public unsafe void DrawBoundingBoxEdge3D(float* corner, float* a, float* b, float* c, float fraction, uint color) {
+      DrawBoundingBoxEdge(corner, a, b, c, fraction, color, true);
+    }
+
+    unsafe void DrawBoundingBoxEdge(float* corner, float* a, float* b, float* c, float fraction, uint color, bool threeD) {
+      float** neighbours = stackalloc float*[3];
+      neighbours[0] = a;
+      neighbours[1] = b;
+      neighbours[2] = c;
+      float* end = stackalloc float[3];
+      for (int n = 0; n < 3; n++) {
+        for (int i = 0; i < 3; i++) {
+          end[i] = corner[i] + fraction * (neighbours[n][i] - corner[i]);
+        }
+        DrawLine(corner, end, color, threeD);
+      }
+    }
+
+    unsafe void DrawLine(float* from, float* to, uint color, bool threeD) {
+      if (threeD) {
+        ManagedWrapper.softwareRenderDrawLine3D(render, from, to, color);
+      } else {
+        ManagedWrapper.softwareRenderDrawLine2D(render, from, to, color);
+      }
     }
 
     /// <summary>
