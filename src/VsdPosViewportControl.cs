@@ -244,8 +244,8 @@ namespace VsdPosViewport
 
     unsafe void DrawPosition(float* location, int color1, int color2, int color3, int color4, int colorPositionTag, float length, bool threeD) {
       // The x, y and z of each arm, in the order of the colors.
-      float[] arms = { length, 0.0f, 0.0f,  0.0f, 0.0f, length,  -length, 0.0f, 0.0f,  0.0f, 0.0f, -length,  0.0f, length, 0.0f };
-      int[] colors = { color1, color2, color3, color4, colorPositionTag };
+      float* arms = stackalloc float[] { length, 0.0f, 0.0f,  0.0f, 0.0f, length,  -length, 0.0f, 0.0f,  0.0f, 0.0f, -length,  0.0f, length, 0.0f };
+      int* colors = stackalloc int[] { color1, color2, color3, color4, colorPositionTag };
       float* end = stackalloc float[3];
       for (int arm = 0; arm < 5; arm++) {
         for (int i = 0; i < 3; i++) {
