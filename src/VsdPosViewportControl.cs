@@ -185,7 +185,7 @@ namespace VsdPosViewport
     }
 
     public bool IsInitialized() {
-      return initialized != false;
+      return initialized;
     }
 
     public void SetFiltering(bool flag) {
