@@ -328,10 +328,9 @@ namespace VsdPosViewport
     /// gives a buffer holding only the terminator.
     /// </summary>
     unsafe void* ToPGString(String str) {
-      char[] str_char = str.ToCharArray();
       char* temp = (char*)Marshal.AllocHGlobal((str.Length + 1) * sizeof(char)).ToPointer();
       for (int i = 0; i < str.Length; i++) {
-        temp[i] = str_char[i];
+        temp[i] = str[i];
       }
       temp[str.Length] = '\0';
       // Eight bytes are reserved for the framework string object that createString builds in
