@@ -359,20 +359,20 @@ namespace VsdPosViewport
     /// </summary>
     unsafe void* WideToChar(char* str) {
       int length = 0;
-      while (*(ushort*)(str + length) != 0) {
+      while (str[length] != 0) {
         length++;
       }
 
       sbyte* temp = (sbyte*)Marshal.AllocHGlobal(length + 1).ToPointer();
       ushort curChar;
       int i = 0;
-      curChar = *(ushort*)(str + i);
+      curChar = str[i];
       while (curChar != 0) {
         // Keeps only the low byte of each UTF-16 unit, so characters above 0xFF lose their upper
         // byte.
         temp[i] = (sbyte)curChar;
         i++;
-        curChar = *(ushort*)(str + i);
+        curChar = str[i];
       }
       temp[i] = (sbyte)'\0';
 
